@@ -1,18 +1,18 @@
 using CommunityToolkit.Mvvm.Messaging;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.Plugin.SDK;
-using BRAVANIA.Plugin.SDK.Diagnostics;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Plugin.SDK.Navigation;
+using SDM.Core.Abstractions;
+using SDM.UI.Foundation.Localization;
+using SDM.Plugin.SDK;
+using SDM.Plugin.SDK.Diagnostics;
+using SDM.Plugin.SDK.Registration;
+using SDM.Plugin.SDK.Navigation;
 using Microsoft.Extensions.DependencyInjection;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Modularity;
 using Plugin.Platform.Storage.Services;
 using Plugin.Platform.Storage.ViewModels;
-using BRAVANIA.UI.Foundation.Settings;
-using BRAVANIA.Plugin.SDK.Uplink;
+using SDM.UI.Foundation.Settings;
+using SDM.Plugin.SDK.Uplink;
 
 namespace Plugin.Platform.Storage
 {
@@ -27,7 +27,7 @@ namespace Plugin.Platform.Storage
         {
             // Registers this assembly's localisation resources under the "Storage" name; the
             // null-conditional call skips this when no localisation service resolves.
-            containerProvider.Resolve<BRAVANIA.UI.Foundation.Localization.ILocalizationService>()
+            containerProvider.Resolve<SDM.UI.Foundation.Localization.ILocalizationService>()
                 ?.RegisterResourceProviders("Storage", typeof(StorageModule).Assembly);
             containerProvider.Resolve<ILogService>().Info("存储服务初始化完成");
         }
@@ -72,7 +72,7 @@ namespace Plugin.Platform.Storage
                 order: 40,
                 // 存储策略属于系统级别策略，不随实验员切换而改变，配置参数中修改生效
                 restartWithApplication: true,
-                minMode: global::BRAVANIA.Equipment.Operation.OperationMode.Config,
+                minMode: global::SDM.Equipment.Operation.OperationMode.Config,
                 postSaveAction: static options => options.Normalize());
 
             // A factory is needed because the constructor takes IEventAggregator twice: the

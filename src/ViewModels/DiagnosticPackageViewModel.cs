@@ -1,17 +1,17 @@
 using Prism.Dialogs;
 using Prism.Events;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.UI.Foundation.Localization;
+using SDM.Core.Abstractions;
+using SDM.UI.Foundation.Localization;
 using Plugin.Platform.Storage.Services;
-using BRAVANIA.Core.Events;
-using BRAVANIA.Plugin.SDK.BugReport;
-using BRAVANIA.UI.Foundation;
-using BRAVANIA.UI.Foundation.Mvvm;
-using BRAVANIA.Plugin.SDK.Diagnostics;
-using BRAVANIA.Core.Security;
+using SDM.Core.Events;
+using SDM.Plugin.SDK.BugReport;
+using SDM.UI.Foundation;
+using SDM.UI.Foundation.Mvvm;
+using SDM.Plugin.SDK.Diagnostics;
+using SDM.Core.Security;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using DiagnosticPackageResult = BRAVANIA.Plugin.SDK.Diagnostics.DiagnosticPackageResult;
+using DiagnosticPackageResult = SDM.Plugin.SDK.Diagnostics.DiagnosticPackageResult;
 
 namespace Plugin.Platform.Storage.ViewModels
 {

@@ -1,5 +1,5 @@
 using Plugin.Platform.Storage.ViewModels;
-using BRAVANIA.UI.Foundation;
+using SDM.UI.Foundation;
 
 namespace Plugin.Platform.Storage.Views
 {
