@@ -79,11 +79,12 @@ public sealed class DefaultDiagnosticPackageService : IDiagnosticPackageService
 
         // Local time at second resolution, e.g. diagnostic_20240131_142530.zip; two exports in the
         // same second target the same name, and ZipArchiveMode.Create then fails on the existing
-        // file.
+        // file, which is left in place.
         var timestamp = DateTime.Now.ToString(TimestampFormat, CultureInfo.InvariantCulture);
         var zipPath = Path.Combine(outputDir, $"{DiagnosticPrefix}{timestamp}.zip");
         var warnings = new List<string>();
         var fileCount = 0;
+        var zipCreated = false;
 
         try
         {
@@ -98,16 +99,15 @@ public sealed class DefaultDiagnosticPackageService : IDiagnosticPackageService
                 // central directory is written on dispose.
                 using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
                 {
+                    zipCreated = true;
                     var appOptions = _cfgFile.Load<AppOptions>(
                         "App.json",
                         CfgScope.App);
                     var machineType = StoragePathConventions.SanitizeMachineType(appOptions.CurrentMachineType);
 
-                    // warnings is passed by reference, so the manifest serialized here only holds
-                    // warnings added so far; later skips from Config, State, Logs and Alarms reach
-                    // the returned result but not manifest.json.
+                    // warnings is passed by reference and manifest.json is written last, so it
+                    // holds the skips from Config, State, Logs and Alarms too.
                     var manifest = BuildManifest(machineType, warnings, bugReportContext);
-                    AddTextEntry(zip, "manifest.json", JsonSerializer.Serialize(manifest, ManifestJsonOptions), ref fileCount);
                     AddTextEntry(zip, "environment.txt", BuildEnvironmentText(machineType), ref fileCount);
 
                     if (bugReportContext is not null)
@@ -152,6 +152,8 @@ public sealed class DefaultDiagnosticPackageService : IDiagnosticPackageService
                         warnings.Add(alarmWarning);
                     }
 
+                    AddTextEntry(zip, "manifest.json", JsonSerializer.Serialize(manifest, ManifestJsonOptions), ref fileCount);
+
                     cancellationToken.ThrowIfCancellationRequested();
                     progress?.Report(new DiagnosticPackageProgress("Finalize", 100));
                 }
@@ -164,16 +166,24 @@ public sealed class DefaultDiagnosticPackageService : IDiagnosticPackageService
         }
         catch (OperationCanceledException)
         {
-            // Any cancellation, including one raised before Task.Run starts, removes the partial
-            // ZIP before rethrowing.
-            TryDeleteFile(zipPath);
+            // Any cancellation removes the partial ZIP before rethrowing; one raised before this
+            // export created its ZIP leaves a file of that name alone.
+            if (zipCreated)
+            {
+                TryDeleteFile(zipPath);
+            }
+
             throw;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex)
         {
-            // Only IO and access errors are cleaned up and logged here; other exceptions propagate
-            // and may leave a partial ZIP behind.
-            TryDeleteFile(zipPath);
+            // Any failure removes the partial ZIP this export created and is logged, then
+            // propagates.
+            if (zipCreated)
+            {
+                TryDeleteFile(zipPath);
+            }
+
             _logger.Error("[DiagnosticPackage] 生成失败: " + ex.Message, ex);
             throw;
         }
@@ -390,9 +400,9 @@ public sealed class DefaultDiagnosticPackageService : IDiagnosticPackageService
     {
         var entry = zip.CreateEntry(entryName.Replace('\\', '/'), CompressionLevel.Optimal);
         using var stream = entry.Open();
-        // Encoding.UTF8 would also write a preamble through StreamWriter; only the CSV flag
-        // selects the explicit BOM encoding.
-        var encoding = emitUtf8Bom ? new UTF8Encoding(true) : Encoding.UTF8;
+        // StreamWriter writes the encoding's preamble, so only the CSV flag selects an encoding
+        // that has one.
+        var encoding = emitUtf8Bom ? new UTF8Encoding(true) : new UTF8Encoding(false);
         using var writer = new StreamWriter(stream, encoding);
         writer.Write(content);
         fileCount++;

@@ -30,6 +30,7 @@ public sealed class DiskGuardService : IStorageHealthService, IDisposable
     private readonly StorageOptions _options;
 
     private readonly object _gate = new();
+    private readonly object _checkGate = new();
     private Timer? _timer;
     private bool _alarmActive;
     private bool _disposed;
@@ -111,9 +112,14 @@ public sealed class DiskGuardService : IStorageHealthService, IDisposable
                 ? drive.TotalFreeSpace * 100.0 / drive.TotalSize
                 : 100.0;
             var newLevel = EvaluateLevel(freePercent);
-            ApplyLevel(newLevel, drive.TotalFreeSpace, freePercent, root);
+            // Checks from the timer and from callers apply one at a time, so the alarm always
+            // follows the last level set.
+            lock (_checkGate)
+            {
+                ApplyLevel(newLevel, drive.TotalFreeSpace, freePercent, root);
+            }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex)
         {
             _logger.Warn("[DiskGuard] 水位巡检失败（已忽略，下个周期重试）: " + ex.Message);
         }
@@ -149,10 +155,19 @@ public sealed class DiskGuardService : IStorageHealthService, IDisposable
         var freeGb = freeBytes / 1024.0 / 1024 / 1024;
         _logger.Info($"[DiskGuard] 数据盘 {rootPath} 水位变化: {old} -> {newLevel}（剩余 {freeGb:F1} GB / {freePercent:F1}%）");
 
-        _eventBus?.GetEvent<PubSubEvent<StorageHealthLevelChangedEvent>>()
-            .Publish(new StorageHealthLevelChangedEvent(newLevel));
+        try
+        {
+            _eventBus?.GetEvent<PubSubEvent<StorageHealthLevelChangedEvent>>()
+                .Publish(new StorageHealthLevelChangedEvent(newLevel));
 
-        UpdateAlarm(newLevel, freeGb, freePercent, rootPath);
+            UpdateAlarm(newLevel, freeGb, freePercent, rootPath);
+        }
+        catch
+        {
+            // The old level is put back so the next check notifies again.
+            Level = old;
+            throw;
+        }
 
         // 升级到 ≥ Critical 时触发紧急清理处理器（ADR-011 §5.5.1）
         if (newLevel >= StorageHealthLevel.Critical && newLevel > old)

@@ -109,14 +109,17 @@ public sealed class SnapshotService : IDisposable
         var snapshotDir = _pathService.GetBackupPath("snapshots");
         Directory.CreateDirectory(snapshotDir);
         // Stamps have one-second resolution, so two snapshots with the same reason in the same
-        // second target the same file name and ZipArchiveMode.Create fails on the second.
+        // second target the same file name and ZipArchiveMode.Create fails on the second, leaving
+        // the first in place.
         var stamp = DateTime.Now.ToString(TimestampFormat, CultureInfo.InvariantCulture);
         var fileName = $"{SnapshotPrefix}{stamp}_{Sanitize(reason)}.zip";
         var zipPath = Path.Combine(snapshotDir, fileName);
+        var zipCreated = false;
         try
         {
             using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
             {
+                zipCreated = true;
                 // 应用全局配置（SDM 根目录下直接属于应用自身的配置）
                 foreach (var f in SafeEnumerateFiles(_appCfgRoot, SearchOption.TopDirectoryOnly))
                 {
@@ -137,7 +140,7 @@ public sealed class SnapshotService : IDisposable
         {
             _logger.Error($"[Snapshot] 创建快照失败: {zipPath}, {ex.Message}");
             // A partly written zip is removed so it is never listed as the newest snapshot.
-            TryDeleteFile(zipPath);
+            if (zipCreated) TryDeleteFile(zipPath);
             return null;
         }
     }
@@ -201,7 +204,7 @@ public sealed class SnapshotService : IDisposable
                 old.Delete();
                 _logger.Info($"[Snapshot] 已滚动清理旧快照: {old.Name}");
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 _logger.Warn($"[Snapshot] 清理旧快照失败（已忽略）: {old.Name}, {ex.Message}");
             }

@@ -74,6 +74,19 @@ public class DiagnosticPackageTests
     }
 
     [Fact]
+    public async Task CreateAsync_TwiceInOneSecond_KeepsTheFirstPackage()
+    {
+        using var host = new ModuleHost();
+        var service = host.Get<IDiagnosticPackageService>();
+
+        var first = await service.CreateAsync();
+        // Started in the same second, the second export targets the same name and fails.
+        await Record.ExceptionAsync(() => service.CreateAsync());
+
+        Assert.True(File.Exists(first.ZipPath));
+    }
+
+    [Fact]
     public void AlarmCsv_QuotesFieldsPrefersClearedAndShowsDays()
     {
         var occurred = new DateTime(2026, 1, 1, 8, 0, 0);

@@ -18,10 +18,16 @@ public class DiskGuardTests
                 .AddSingleton<IStorageEmergencyCleanupHandler>(new CleanupHandler(cleaned.Add)),
             ("Storage.json", """{ "DiskWarningFreePercent": 90, "DiskCriticalFreePercent": 89, "DiskExhaustedFreePercent": 88 }"""));
         var published = new List<StorageHealthLevel>();
-        host.Get<IEventAggregator>().GetEvent<PubSubEvent<StorageHealthLevelChangedEvent>>().Subscribe(e => published.Add(e.Level));
+        // The first notice fails as a broken subscriber's would; the next check notifies again.
+        host.Get<IEventAggregator>().GetEvent<PubSubEvent<StorageHealthLevelChangedEvent>>().Subscribe(e =>
+        {
+            published.Add(e.Level);
+            if (published.Count == 1) throw new InvalidOperationException("subscriber");
+        });
         var guard = host.Get<IStorageHealthService>();
         var drive = new DriveInfo(Path.GetPathRoot(host.Root)!);
 
+        guard.CheckOnce();
         guard.CheckOnce();
 
         var alarms = host.Get<IAlarmSystem>().GetHistory(DateTime.Now.AddHours(-1), DateTime.Now, 10);
@@ -38,7 +44,7 @@ public class DiskGuardTests
         }
 
         Assert.Equal(StorageHealthLevel.Exhausted, guard.Level);
-        Assert.Equal([StorageHealthLevel.Exhausted], published);
+        Assert.Equal([StorageHealthLevel.Exhausted, StorageHealthLevel.Exhausted], published);
         var alarm = Assert.Single(alarms);
         Assert.Equal(("STORAGE_DISK_LOW", AlarmLevel.Critical, false), (alarm.AlarmId, alarm.Level, alarm.IsCleared));
         Assert.Equal([StorageHealthLevel.Exhausted], cleaned);

@@ -36,6 +36,18 @@ public class SnapshotTests
     }
 
     [Fact]
+    public void CreateSnapshot_SameReasonTwiceInOneSecond_KeepsTheFirst()
+    {
+        using var host = new ModuleHost();
+        var snapshots = host.Get<SnapshotService>();
+
+        var first = snapshots.CreateSnapshot("manual")!;
+        snapshots.CreateSnapshot("manual");
+
+        Assert.True(File.Exists(first));
+    }
+
+    [Fact]
     public void StartScheduled_WhenDisabled_SchedulesNothing()
     {
         using var host = new ModuleHost(null, ("Storage.json", """{ "SnapshotEnabled": false }"""));
