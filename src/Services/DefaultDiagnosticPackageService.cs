@@ -16,12 +16,12 @@ using Plugin.Platform.Storage.Internal;
 namespace Plugin.Platform.Storage.Services;
 
 /// <summary>
-/// 诊断 ZIP 导出（NFR15）；供冷却期 BugReport 与插件 〈诊断〉 页共用。
+/// 诊断 ZIP 导出；供冷却期 BugReport 与插件 〈诊断〉 页共用。
 /// </summary>
 [Singleton<IDiagnosticPackageService>]
 public sealed class DefaultDiagnosticPackageService : IDiagnosticPackageService
 {
-    /// <summary>Phase 1 诊断包文件名前缀。</summary>
+    /// <summary>诊断包文件名前缀。</summary>
     private const string DiagnosticPrefix = "diagnostic_";
 
     /// <summary>文件名时间戳格式。</summary>

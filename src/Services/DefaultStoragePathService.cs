@@ -10,7 +10,7 @@ using Plugin.Platform.Storage.Internal;
 namespace Plugin.Platform.Storage.Services
 {
     /// <summary>
-    /// 存储路径服务的默认实现（v4 路径分区）
+    /// 存储路径服务的默认实现
     /// </summary>
     [Singleton<IStoragePathService>]
     public class DefaultStoragePathService : IStoragePathService

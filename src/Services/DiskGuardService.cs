@@ -14,7 +14,7 @@ using SDM.Plugin.SDK.Registration;
 namespace Plugin.Platform.Storage.Services;
 
 /// <summary>
-/// 数据盘空间守护服务（ADR-011 §5）：定时探测水位，发布水位事件、升级/降级报警，
+/// 数据盘空间守护服务：定时探测水位，发布水位事件、升级/降级报警，
 /// 水位 ≥ Critical 时触发注册的 <see cref="IStorageEmergencyCleanupHandler"/>。
 /// </summary>
 [Singleton<IStorageHealthService>]
@@ -169,7 +169,7 @@ public sealed class DiskGuardService : IStorageHealthService, IDisposable
             throw;
         }
 
-        // 升级到 ≥ Critical 时触发紧急清理处理器（ADR-011 §5.5.1）
+        // 升级到 ≥ Critical 时触发紧急清理处理器
         if (newLevel >= StorageHealthLevel.Critical && newLevel > old)
         {
             _logger.Warn($"[DiskGuard] 执行紧急清理（{newLevel}）");

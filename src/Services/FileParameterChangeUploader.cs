@@ -80,7 +80,7 @@ public sealed class FileParameterChangeUploader : IParameterChangeUploader
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // 诊断上报属次要流程：存储异常隔离（对齐 NFR13），不传播中断启动/更新流水线。
+            // 诊断上报属次要流程：存储异常隔离，不传播中断启动/更新流水线。
             _logger?.Error($"[ParamUplink] 参数变更文件投递失败（{records.Count} 条丢弃）: {ex.Message}");
         }
         finally
