@@ -23,7 +23,7 @@ namespace Plugin.Platform.Storage.ViewModels
     {
         private readonly IDiagnosticPackageService _diagnosticPackageService;
         private readonly ILogService _logger;
-        private readonly IEventAggregator _toastService;
+        private readonly IEventAggregator? _toastService;
         private readonly Dispatcher _dispatcher;
         private string _statusText = Loc.T("Storage.Diagnostic.Ready", "准备就绪");
         private int _progressPercent;
