@@ -155,11 +155,11 @@ namespace Plugin.Platform.Storage
 
         public Task OnApplicationReadyAsync(CancellationToken ct) => Task.CompletedTask;
 
-    public Task StopAsync(CancellationToken ct)
-    {
-        ((DiskGuardService)_diskGuard).Stop();
-        _snapshotService.Stop();
-        return Task.CompletedTask;
-    }
+        public Task StopAsync(CancellationToken ct)
+        {
+            ((DiskGuardService)_diskGuard).Stop();
+            _snapshotService.Stop();
+            return Task.CompletedTask;
+        }
     }
 }
