@@ -105,7 +105,7 @@ public sealed class SnapshotService : IDisposable
     {
         // The critical-operation scope is held for the whole zip and prune; when no registry is
         // supplied the using just holds null.
-        using var _lock = _criticalOperations?.Enter("Snapshot", reason);
+        using var criticalOperationScope = _criticalOperations?.Enter("Snapshot", reason);
         var snapshotDir = _pathService.GetBackupPath("snapshots");
         Directory.CreateDirectory(snapshotDir);
         // Stamps have one-second resolution, so two snapshots with the same reason in the same
